@@ -117,13 +117,15 @@ namespace VoluRen
             Pc /= N;
 
             // Store the angles for each vertex, not from the origin (0,0) of the screen, but from the centroid of the vertices
+            // The angles are taken in the slice plane, from u, the first point's direction, towards
+            // v, u turned about the normal. The normal is taken facing +Z, so that wherever the XY
+            // projection keeps the outline, the order is the same as in that projection.
+            Vector3 u = intersections[0] - Pc;
+            Vector3 v = Vector3.Cross(_slice.Normal.Z < 0 ? -_slice.Normal : _slice.Normal, u);
             float[] angles = new float[intersections.Count()];
             for (int i = 0; i < N; i++)
             {
-                // Only X and Y are used, so points are ordered by their projection onto the XY
-                // plane. If the slice plane contains the Z direction, that projection collapses to
-                // a line and the order no longer traces the outline.
-                angles[i] = (float)Math.Atan2(intersections[i].Y - Pc.Y, intersections[i].X - Pc.X);
+                angles[i] = (float)Math.Atan2(Vector3.Dot(intersections[i] - Pc, v), Vector3.Dot(intersections[i] - Pc, u));
             }
 
             // Sort arrays by angles

@@ -99,7 +99,7 @@ namespace VoluRen
 		/// <summary>
 		/// Builds the filtered gradient texture and the transfer lookup for one volume.
 		/// meta.TransferIndex must select one of the presets built in the constructor, 0 to 3.
-		/// Replaces both SRVs without releasing the previous ones.
+		/// Replaces both SRVs and releases the previous ones.
 		/// </summary>
 		public void ProcessVolume(VolumeMetaData meta, Device device)
 		{
@@ -109,6 +109,7 @@ namespace VoluRen
 			// Shader paths are relative to the working directory, not the executable.
 			var result = ShaderBytecode.CompileFromFile(@"resources\shaders\gradient.hlsl", "ComputeGradient", "cs_5_0", shaderFlags, EffectFlags.None);
 			var _computeGradient = new ComputeShader(device, result);
+			result.Dispose();
 
 			result = ShaderBytecode.CompileFromFile(@"resources\shaders\filter.hlsl", "Filter", "cs_5_0", shaderFlags, EffectFlags.None);
 			var _computeFilter = new ComputeShader(device, result);
@@ -132,10 +133,13 @@ namespace VoluRen
 			};
 
 			DataBox[] box;
+			Texture3D texture;
 			using (var stream = DataStream.Create(data, true, true))
+			{
 				box = new[] { new DataBox(stream.DataPointer, meta.Width * 1, meta.Width * meta.Height * 1) };
+				texture = new Texture3D(device, desc, box);
+			}
 
-			var texture = new Texture3D(device, desc, box);
 			var orgRawVolumeSrv = new ShaderResourceView(device, texture);
 
 			//create gradient buffer
@@ -178,6 +182,8 @@ namespace VoluRen
 			};
 
 			Texture3D filteredGradientTex = new Texture3D(device, gradTexDesc2);
+			if (_filteredGradientTexSrv != null)
+				_filteredGradientTexSrv.Dispose();
 			_filteredGradientTexSrv = new ShaderResourceView(device, filteredGradientTex);
 
 			var uavDescr_filtered = new UnorderedAccessViewDescription
@@ -206,9 +212,9 @@ namespace VoluRen
 			device.ImmediateContext.ComputeShader.Set(_computeGradient);
 			device.ImmediateContext.ComputeShader.SetShaderResource(0, orgRawVolumeSrv);
 			device.ImmediateContext.ComputeShader.SetUnorderedAccessView(0, gradTextureUav, 0);
-			// Group counts round down per axis; a width of 250 gives 31 groups, so the dimensions
-			// are expected to be multiples of 8.
-			device.ImmediateContext.Dispatch(meta.Width / 8, meta.Height / 8, meta.Depth / 8);
+			// Group counts round up per axis, so a width of 250 gives 32 groups and the last
+			// voxels are covered too.
+			device.ImmediateContext.Dispatch((meta.Width + 7) / 8, (meta.Height + 7) / 8, (meta.Depth + 7) / 8);
 
 			//wait until the computation has finished
 			device.ImmediateContext.End(query);
@@ -224,7 +230,7 @@ namespace VoluRen
 			device.ImmediateContext.ComputeShader.Set(_computeFilter);
 			device.ImmediateContext.ComputeShader.SetShaderResource(0, gradTextureSrv);
 			device.ImmediateContext.ComputeShader.SetUnorderedAccessView(0, filteredGradientUav, 0);
-			device.ImmediateContext.Dispatch(meta.Width / 8, meta.Height / 8, meta.Depth / 8);
+			device.ImmediateContext.Dispatch((meta.Width + 7) / 8, (meta.Height + 7) / 8, (meta.Depth + 7) / 8);
 
 			//wait until the computation has finished
 			device.ImmediateContext.End(query);
@@ -267,10 +273,15 @@ namespace VoluRen
 
 			// Uploads TransferFunction.SIZE RGBA float entries; a 1D texture needs no row or slice
 			// pitch.
+			Texture1D transferTex;
 			using (DataStream data2 = DataStream.Create(_transferFunctions[meta.TransferIndex].InterpolatedColors, true, true))
+			{
 				box = new[] { new DataBox(data2.DataPointer) };
+				transferTex = new Texture1D(device, tex1Ddesc, box);
+			}
 
-			Texture1D transferTex = new Texture1D(device, tex1Ddesc, box);
+			if (_transferfunctionSrv != null)
+				_transferfunctionSrv.Dispose();
 			_transferfunctionSrv = new ShaderResourceView(device, transferTex);
 			// The SRV keeps the texture alive after this local reference is released.
 			transferTex.Dispose();

@@ -122,10 +122,10 @@ namespace SharpDX.Direct3D11
 		public QueryFlags Flags;
 	}
 
-	/// <summary>Anything a device creates; releasing it does nothing here</summary>
-	public abstract class DeviceChild : IDisposable
+	/// <summary>Anything a device creates; releasing it only marks it as disposed here</summary>
+	public abstract class DeviceChild : DisposeBase
 	{
-		public void Dispose()
+		protected override void Dispose(bool disposing)
 		{
 		}
 	}

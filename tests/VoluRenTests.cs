@@ -59,6 +59,12 @@ public class SliceTests
 		Assert.Equal(corners, triangles.Where((p, i) => i % 3 == 1).OrderBy(p => p.X).ThenBy(p => p.Y));
 
 		Assert.Null(new Slice(Vector3.UnitZ, 5).CreateProxyGeometry(box));
+
+		// A plane that contains Z, as when the model is turned to be seen along X, still gives a
+		// fan whose triangles all turn the same way.
+		triangles = new Slice(Vector3.UnitX, 0).CreateProxyGeometry(box);
+		for (int i = 0; i < 12; i += 3)
+			Assert.True(Vector3.Dot(Vector3.Cross(triangles[i + 1] - triangles[i], triangles[i + 2] - triangles[i]), Vector3.UnitX) > 0);
 	}
 }
 
@@ -71,11 +77,19 @@ public class VolumeManagementTests
 		var path = Path.GetTempFileName();
 		File.WriteAllBytes(path, Enumerable.Range(0, 512).Select(i => (byte)i).ToArray());
 
-		VolumeManagement.Instance.ProcessVolume(new VolumeManagement.VolumeMetaData(1, path, 8, 8, 8), new Device(DriverType.Hardware));
+		var meta = new VolumeManagement.VolumeMetaData(1, path, 8, 8, 8);
+		var device = new Device(DriverType.Hardware);
+		VolumeManagement.Instance.ProcessVolume(meta, device);
+		var gradient = VolumeManagement.Instance.FilteredGradientTextureSrv;
+		var transfer = VolumeManagement.Instance.TransferFunctionSrv;
+
+		// Loading another volume releases the views of the one before.
+		VolumeManagement.Instance.ProcessVolume(meta, device);
 		File.Delete(path);
 
-		Assert.NotNull(VolumeManagement.Instance.FilteredGradientTextureSrv);
-		Assert.NotNull(VolumeManagement.Instance.TransferFunctionSrv);
+		Assert.True(gradient.IsDisposed && transfer.IsDisposed);
+		Assert.False(VolumeManagement.Instance.FilteredGradientTextureSrv.IsDisposed);
+		Assert.False(VolumeManagement.Instance.TransferFunctionSrv.IsDisposed);
 	}
 
 	/// <summary>One frame of the start's timer, after the mouse has moved to x</summary>
