@@ -108,11 +108,11 @@ namespace VoluRen
 			var shaderFlags = ShaderFlags.EnableStrictness;
 			// Shader paths are relative to the working directory, not the executable.
 			var result = ShaderBytecode.CompileFromFile(@"resources\shaders\gradient.hlsl", "ComputeGradient", "cs_5_0", shaderFlags, EffectFlags.None);
-			var _computeGradient = new ComputeShader(device, result);
+			var computeGradient = new ComputeShader(device, result);
 			result.Dispose();
 
 			result = ShaderBytecode.CompileFromFile(@"resources\shaders\filter.hlsl", "Filter", "cs_5_0", shaderFlags, EffectFlags.None);
-			var _computeFilter = new ComputeShader(device, result);
+			var computeFilter = new ComputeShader(device, result);
 			
 			#endregion
 
@@ -208,8 +208,8 @@ namespace VoluRen
 			var query = new Query(device, queryDescription);
 
 			//submit class variables and execute gradient computation 
-			var test = 0;
-			device.ImmediateContext.ComputeShader.Set(_computeGradient);
+			var queryData = 0;
+			device.ImmediateContext.ComputeShader.Set(computeGradient);
 			device.ImmediateContext.ComputeShader.SetShaderResource(0, orgRawVolumeSrv);
 			device.ImmediateContext.ComputeShader.SetUnorderedAccessView(0, gradTextureUav, 0);
 			// Group counts round up per axis, so a width of 250 gives 32 groups and the last
@@ -218,7 +218,7 @@ namespace VoluRen
 
 			//wait until the computation has finished
 			device.ImmediateContext.End(query);
-			while (!device.ImmediateContext.GetData(query, AsynchronousFlags.None, out test)) ;
+			while (!device.ImmediateContext.GetData(query, AsynchronousFlags.None, out queryData)) ;
 
 			//revert class variables to default
 			device.ImmediateContext.ComputeShader.SetShaderResource(0, null);
@@ -227,14 +227,14 @@ namespace VoluRen
 
 
 			//submit class variables and execute filtering 
-			device.ImmediateContext.ComputeShader.Set(_computeFilter);
+			device.ImmediateContext.ComputeShader.Set(computeFilter);
 			device.ImmediateContext.ComputeShader.SetShaderResource(0, gradTextureSrv);
 			device.ImmediateContext.ComputeShader.SetUnorderedAccessView(0, filteredGradientUav, 0);
 			device.ImmediateContext.Dispatch((meta.Width + 7) / 8, (meta.Height + 7) / 8, (meta.Depth + 7) / 8);
 
 			//wait until the computation has finished
 			device.ImmediateContext.End(query);
-			while (!device.ImmediateContext.GetData(query, AsynchronousFlags.None, out test)) ;
+			while (!device.ImmediateContext.GetData(query, AsynchronousFlags.None, out queryData)) ;
 
 			//revert class variables to default
 			device.ImmediateContext.ComputeShader.SetShaderResource(0, null);
@@ -244,8 +244,8 @@ namespace VoluRen
 			// Only local references are released here; the kept _filteredGradientTexSrv holds its
 			// own reference, so the filtered texture stays alive.
 			result.Dispose();
-			_computeGradient.Dispose();
-			_computeFilter.Dispose();
+			computeGradient.Dispose();
+			computeFilter.Dispose();
 			texture.Dispose();
 			orgRawVolumeSrv.Dispose();
 			gradTexture.Dispose();
@@ -274,9 +274,9 @@ namespace VoluRen
 			// Uploads TransferFunction.SIZE RGBA float entries; a 1D texture needs no row or slice
 			// pitch.
 			Texture1D transferTex;
-			using (DataStream data2 = DataStream.Create(_transferFunctions[meta.TransferIndex].InterpolatedColors, true, true))
+			using (DataStream transferData = DataStream.Create(_transferFunctions[meta.TransferIndex].InterpolatedColors, true, true))
 			{
-				box = new[] { new DataBox(data2.DataPointer) };
+				box = new[] { new DataBox(transferData.DataPointer) };
 				transferTex = new Texture1D(device, tex1Ddesc, box);
 			}
 
