@@ -27,15 +27,15 @@ namespace VoluRen
 			// Presets are selected by position through TransferIndex, so their order here must
 			// match the indices callers use. Control point positions span 0 to 255, the range of
 			// the 8-bit voxel values.
-			var foot1 = new List<TransferFunction.ControlPoint>{
+			var footPoints = new List<TransferFunction.ControlPoint>{
 				new TransferFunction.ControlPoint(0,   new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(28,  new Vector4(1.0f, 0.0f, 0.0f, 1.0f)), 
 				new TransferFunction.ControlPoint(255, new Vector4(1.0f, 0.0f, 0.0f, 1.0f)) 
 										  };
 
-			_transferFunctions.Add(new TransferFunction(foot1, foot1));
+			_transferFunctions.Add(new TransferFunction(footPoints, footPoints));
 
-			var head1 = new List<TransferFunction.ControlPoint>{
+			var headColors = new List<TransferFunction.ControlPoint>{
 				new TransferFunction.ControlPoint(0,   new Vector4(0.0f, 0.0f, 0.0f, 1.0f)), 
 				new TransferFunction.ControlPoint(81,  new Vector4(0.91f, 0.7f, 0.61f, 1.0f)), 
 				new TransferFunction.ControlPoint(255, new Vector4(0.0f, 1.0f, 0.0f, 1.0f)) 
@@ -43,7 +43,7 @@ namespace VoluRen
 
 			// The points at 110 and 111 make a one-step opacity spike of 0.5 that drops straight
 			// back to 0.
-			var head2 = new List<TransferFunction.ControlPoint>{
+			var headAlphas = new List<TransferFunction.ControlPoint>{
 				new TransferFunction.ControlPoint(0,   new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(100,  new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(110,  new Vector4(0.0f, 0.0f, 0.0f, 0.5f)), 
@@ -52,23 +52,23 @@ namespace VoluRen
 				new TransferFunction.ControlPoint(130,  new Vector4(0.0f, 0.0f, 0.0f, 1.0f)), 
 				new TransferFunction.ControlPoint(255, new Vector4(0.0f, 0.0f, 0.0f, 1.0f)) 
 										  };
-			_transferFunctions.Add(new TransferFunction(head1, head2));
+			_transferFunctions.Add(new TransferFunction(headColors, headAlphas));
 
-			var engine1 = new List<TransferFunction.ControlPoint>{
+			var enginePoints = new List<TransferFunction.ControlPoint>{
 				new TransferFunction.ControlPoint(0,   new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(50,   new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(51,   new Vector4(0.0f, 0.0f, 1.0f, 0.8f)), 
 				new TransferFunction.ControlPoint(255, new Vector4(0.0f, 0.0f, 1.0f, 1.0f)) 
 										  };
-			_transferFunctions.Add(new TransferFunction(engine1, engine1));
+			_transferFunctions.Add(new TransferFunction(enginePoints, enginePoints));
 
-			var teeth1 = new List<TransferFunction.ControlPoint>{
+			var teethColors = new List<TransferFunction.ControlPoint>{
 				new TransferFunction.ControlPoint(0,   new Vector4(0.91f, 0.7f, 0.61f, 1.0f)), 
 				new TransferFunction.ControlPoint(80,   new Vector4(0.91f, 0.7f, 0.61f, 1.0f)), 
 				new TransferFunction.ControlPoint(82,  new Vector4(1.0f, 1.0f, 1.0f, 1.0f)), 
 				new TransferFunction.ControlPoint(255, new Vector4(1.0f, 1.0f, 1.0f, 1.0f)) 
 										  };
-			var teeth2 = new List<TransferFunction.ControlPoint>{
+			var teethAlphas = new List<TransferFunction.ControlPoint>{
 				new TransferFunction.ControlPoint(0,   new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(50,  new Vector4(0.0f, 0.0f, 0.0f, 0.0f)), 
 				new TransferFunction.ControlPoint(55,  new Vector4(0.0f, 0.0f, 0.0f, 0.8f)), 
@@ -77,7 +77,7 @@ namespace VoluRen
 				new TransferFunction.ControlPoint(82,  new Vector4(0.0f, 0.0f, 0.0f, 0.9f)), 
 				new TransferFunction.ControlPoint(255, new Vector4(0.0f, 0.0f, 0.0f, 1.0f)) 
 										  };
-			_transferFunctions.Add(new TransferFunction(teeth1, teeth2));
+			_transferFunctions.Add(new TransferFunction(teethColors, teethAlphas));
 
 			ModelMatrix = Matrix.Identity;
 			InverseModelMatrix = Matrix.Identity;

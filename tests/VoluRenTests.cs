@@ -22,10 +22,10 @@ public class TransferFunctionTests
 	[Fact]
 	public void HeadPresetTakesColourFromFirstListAndOpacityFromSecond()
 	{
-		var head1 = new List<TransferFunction.ControlPoint> { Point(0, 0, 0, 0, 1), Point(81, 0.91f, 0.7f, 0.61f, 1), Point(255, 0, 1, 0, 1) };
-		var head2 = new List<TransferFunction.ControlPoint> { Point(0, 0, 0, 0, 0), Point(100, 0, 0, 0, 0), Point(110, 0, 0, 0, 0.5f),
+		var headColors = new List<TransferFunction.ControlPoint> { Point(0, 0, 0, 0, 1), Point(81, 0.91f, 0.7f, 0.61f, 1), Point(255, 0, 1, 0, 1) };
+		var headAlphas = new List<TransferFunction.ControlPoint> { Point(0, 0, 0, 0, 0), Point(100, 0, 0, 0, 0), Point(110, 0, 0, 0, 0.5f),
 			Point(111, 0, 0, 0, 0), Point(129, 0, 0, 0, 0), Point(130, 0, 0, 0, 1), Point(255, 0, 0, 0, 1) };
-		var colors = new TransferFunction(head1, head2).InterpolatedColors;
+		var colors = new TransferFunction(headColors, headAlphas).InterpolatedColors;
 
 		Assert.Equal(TransferFunction.SIZE, colors.Length);
 		Assert.Equal(0.5f, colors[110].W, 5);
@@ -38,9 +38,9 @@ public class TransferFunctionTests
 	[Fact]
 	public void FootPresetInterpolatesBetweenControlPoints()
 	{
-		var foot1 = new List<TransferFunction.ControlPoint> { Point(0, 0, 0, 0, 0), Point(28, 1, 0, 0, 1), Point(255, 1, 0, 0, 1) };
+		var footPoints = new List<TransferFunction.ControlPoint> { Point(0, 0, 0, 0, 0), Point(28, 1, 0, 0, 1), Point(255, 1, 0, 0, 1) };
 
-		Assert.Equal(new Vector4(0.5f, 0, 0, 0.5f), new TransferFunction(foot1, foot1).InterpolatedColors[14]);
+		Assert.Equal(new Vector4(0.5f, 0, 0, 0.5f), new TransferFunction(footPoints, footPoints).InterpolatedColors[14]);
 	}
 }
 
