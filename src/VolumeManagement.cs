@@ -20,8 +20,8 @@ namespace VoluRen
 			_filteredGradientTexSrv = null;
 			_transferfunctionSrv = null;
 
-			_rotateX = 0;
-			_rotateY = 0;
+			_rotationY = 0;
+			_rotationX = 0;
 
 			_transferFunctions = new List<TransferFunction>();
 			// Presets are selected by position through TransferIndex, so their order here must
@@ -322,14 +322,14 @@ namespace VoluRen
 				if (InputManagement.Instance.KeyPressed == Keys.Menu)
 				{
 					// At 0.01 radians per pixel, a 100-pixel drag turns the model by 1 radian.
-					_rotateX -= (scale * InputManagement.Instance.MouseDelta.X);
-					_rotateY += (scale * InputManagement.Instance.MouseDelta.Y);
+					_rotationY -= (scale * InputManagement.Instance.MouseDelta.X);
+					_rotationX += (scale * InputManagement.Instance.MouseDelta.Y);
 				}
 			}
 
-			// Vertical mouse movement, held in _rotateY, turns the model about the X axis;
-			// horizontal movement, held in _rotateX, turns it about the Y axis.
-			var m = Matrix.RotationX(_rotateY) * Matrix.RotationY(_rotateX);
+			// Vertical mouse movement, held in _rotationX, turns the model about the X axis;
+			// horizontal movement, held in _rotationY, turns it about the Y axis.
+			var m = Matrix.RotationX(_rotationX) * Matrix.RotationY(_rotationY);
 			ModelMatrix = m;
 
 			Matrix invModelMatrix;
@@ -345,8 +345,8 @@ namespace VoluRen
 		private List<TransferFunction> _transferFunctions;
 		private ShaderResourceView _transferfunctionSrv;
 
-		private float _rotateX;
-		private float _rotateY;
+		private float _rotationY;
+		private float _rotationX;
 		#endregion
 
 		public class VolumeMetaData
