@@ -119,14 +119,13 @@ namespace VoluRen
 			#region BUFFERS
 
 			var data = File.ReadAllBytes(meta.FilePath);
-			var volType = Format.R8_UNorm;
 			var desc = new Texture3DDescription
 			{
 				Width = meta.Width,
 				Height = meta.Height,
 				Depth = meta.Depth,
 				MipLevels = 1,
-				Format = volType,
+				Format = Format.R8_UNorm,
 				Usage = ResourceUsage.Default,
 				BindFlags = BindFlags.ShaderResource,
 				CpuAccessFlags = CpuAccessFlags.None,
@@ -259,10 +258,9 @@ namespace VoluRen
 			#region TRANSFER FUNCTION
 			//Create Transfer Function
 			
-			int lutValues = TransferFunction.SIZE;
 			var tex1Ddesc = new Texture1DDescription
 			{
-				Width = lutValues,
+				Width = TransferFunction.SIZE,
 				ArraySize = 1,
 				Format = Format.R32G32B32A32_Float,
 				MipLevels = 1,
